@@ -351,6 +351,7 @@ namespace Pelvedor.Melvolio
                                 //add attention message if necessary
                                 if (!string.IsNullOrEmpty(tmp.ClientVersion) && String.Compare(tmp.ClientVersion, Assembly.GetExecutingAssembly().GetName().Version.ToString()) > 0)
                                 {
+                                    Settings.ClientVersionAvailableForDownload = tmp.ClientVersion;
                                     bool alreadySeenRecently = false;
                                     if (ConversationList.Conversations.ContainsKey("CLIENTUPDATE"))
                                     {

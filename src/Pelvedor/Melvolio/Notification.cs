@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.WindowsMobile.Forms;
+using AppInfo = LeagueTable;
 
 namespace Pelvedor.Melvolio
 {
