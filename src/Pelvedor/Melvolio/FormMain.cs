@@ -78,19 +78,23 @@ namespace Pelvedor.Melvolio
             Settings.Save();
         }
 
-        protected override void OnKeyDown(KeyEventArgs e)
+        /// <summary>
+        /// Left and Right switch lists. They are taken here because arrow keys are dialog keys,
+        /// which move focus before any KeyDown is raised.
+        /// </summary>
+        protected override bool ProcessDialogKey(Keys keyData)
         {
-            if (e.KeyCode == Keys.Left)
+            if (keyData == Keys.Left)
             {
                 this.ShowList(this.currentList + this.lists.Length - 1);
-                e.Handled = true;
+                return true;
             }
-            else if (e.KeyCode == Keys.Right)
+            if (keyData == Keys.Right)
             {
                 this.ShowList(this.currentList + 1);
-                e.Handled = true;
+                return true;
             }
-            base.OnKeyDown(e);
+            return base.ProcessDialogKey(keyData);
         }
 
         protected override void OnPaintBackground(PaintEventArgs e)
@@ -427,7 +431,6 @@ namespace Pelvedor.Melvolio
             this.Controls.Add(this.leagueTable);
             this.Controls.Add(this.header);
             this.Icon = Program.Icon;
-            this.KeyPreview = true;
             this.Menu = this.mainMenu1;
             this.Name = "FormMain";
             this.Text = "Melvolio";
