@@ -158,7 +158,7 @@ public partial class StandInServer
                 Attr(w, "g", p.Gender);
                 Attr(w, "t", p.Tags);
                 if (p.Photo != null)
-                    Attr(w, "ph", PhotoUrl + p.Address);
+                    Attr(w, "ph", PhotoLink(p));
                 w.WriteEndElement();
             }
 
@@ -194,6 +194,15 @@ public partial class StandInServer
     #endregion
 
     #region photo
+    /// <summary>
+    /// The photo's address, which names its content so that a new photo gets a new address.
+    /// </summary>
+    private static string PhotoLink(Profile p)
+    {
+        byte[] hash = System.Security.Cryptography.SHA1.Create().ComputeHash(p.Photo);
+        return PhotoUrl + p.Address + "?v=" + BitConverter.ToString(hash, 0, 4).Replace("-", "");
+    }
+
     private Response Photo(string address)
     {
         Profile p;
@@ -237,7 +246,7 @@ public partial class StandInServer
                 w.WriteAttributeString("i", (i + 1).ToString(CultureInfo.InvariantCulture));
                 w.WriteAttributeString("n", NameOf(address, p));
                 w.WriteAttributeString("e", address);
-                w.WriteAttributeString("p", p != null && p.Photo != null ? PhotoUrl + address : "");
+                w.WriteAttributeString("p", p != null && p.Photo != null ? PhotoLink(p) : "");
                 w.WriteAttributeString("v", totals[address].ToString(CultureInfo.InvariantCulture));
                 w.WriteEndElement();
             }
