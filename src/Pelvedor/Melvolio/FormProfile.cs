@@ -384,10 +384,10 @@ namespace Pelvedor.Melvolio
             {
                 if (this._device.Profile != null)
                 {
-                    // An age of 0 or less shows blank. Any non-empty gender other than "M" shows
-                    // as Female.
+                    // An age of 0 or less shows blank. A gender beginning with M or F shows as Male
+                    // or Female, as FormEditProfile reads it; anything else shows blank.
                     this.displayAge.Text = this._device.Profile.Age > 0 ? this._device.Profile.Age.ToString() : "";
-                    this.displayGender.Text = string.IsNullOrEmpty(this._device.Profile.Gender) ? "" : (this._device.Profile.Gender == "M" ? "Male" : "Female");
+                    this.displayGender.Text = string.IsNullOrEmpty(this._device.Profile.Gender) ? "" : (this._device.Profile.Gender.ToUpper().StartsWith("M") ? "Male" : this._device.Profile.Gender.ToUpper().StartsWith("F") ? "Female" : "");
                     this.displayTags.Text = string.IsNullOrEmpty(this._device.Profile.Tags) ? "" : this._device.Profile.Tags;
                 }
                 // The photo is fetched at the display's current size.
