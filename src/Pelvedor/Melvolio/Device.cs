@@ -66,11 +66,6 @@ namespace Pelvedor.Melvolio
             internal set { name = value; }
         }
 
-        internal int Cod
-        {
-            get { return cod; }
-        }
-
         public Profile Profile
         {
             get { return profile; }

@@ -43,8 +43,6 @@ namespace Pelvedor.Melvolio
                         }
                         if (reader.Name == "d")
                         {
-                            int cod;
-                            int.TryParse(reader["c"], out cod);
                             device = new Device(reader["a"], reader["n"]);
                             list.Add(device);
                         }
