@@ -10,12 +10,17 @@ namespace Melvolio.Tests
     public class ScanAndLocationTests
     {
         /// <summary>
-        /// A timed scan runs its passes on its own thread, announcing the scan and each pass, and
-        /// stops at the end time; a cancel stops a long scan after the pass under way.
+        /// A timed scan with two phones in range runs its inquiries on its own thread and ends by
+        /// itself: the first pass counts both as new, keeps them as devices with their names and
+        /// queues a sighting of each with the cell id; the second finds them again without counting
+        /// them. A cancel stops a long scan after the pass under way.
         /// </summary>
         [Fact]
-        public void ScanRunsItsPassesUntilTheEndTimeOrACancel()
+        public void ScanFindsThePhonesInRangeUntilTheEndTimeOrACancel()
         {
+            const string bob = "0022FD0000B2";
+            const string carol = "0022FD0000B3";
+            const string cell = "310:26:77:4242";
             List<string> events = new List<string>();
             bool scanningDuringPass = true;
             EventHandler started = delegate { lock (events) { events.Add("started"); } };
@@ -27,7 +32,8 @@ namespace Melvolio.Tests
             };
             EventHandler<BluetoothScan.ScanResultsEventArgs> passFinished = delegate(object s, BluetoothScan.ScanResultsEventArgs e)
             {
-                lock (events) { events.Add(e.DiscoveredDevices.Count == 0 ? "found" : "found some"); }
+                string found = String.Join(",", e.DiscoveredDevices.ConvertAll(d => d.Address + "=" + d.Name).ToArray());
+                lock (events) { events.Add(found + " new " + Program.NewHooCountAtCurrentLocation); }
             };
             Func<bool> ended = delegate { lock (events) { return events.Contains("finished"); } };
             BluetoothScan.ScanStarted += started;
@@ -36,25 +42,33 @@ namespace Melvolio.Tests
             BluetoothScan.ScanFinishedScan += passFinished;
             try
             {
-                Settings.ScanDuration = TimeSpan.FromSeconds(1);
+                string data = CommsTests.Fresh();
+                Environment.SetEnvironmentVariable("MELVOLIO_BT_DEVICES", bob + "=Bob's phone," + carol + "=Carol's phone");
+                TestEnv.SetStatic(typeof(Program), "cellId", cell);
+                Program.ResetLocation();
+                // Each inquiry takes 5 x 1.28 s, so the first pass ends before the end time and
+                // the second after it.
+                Settings.ScanDuration = TimeSpan.FromSeconds(8);
                 Settings.MarkUserInteraction();
                 DateTime start = DateTime.Now;
                 BluetoothScan.Scan();
-                Assert.True(TestEnv.Pump(ended, 5000));
-                Assert.InRange((DateTime.Now - start).TotalSeconds, 0.9, 4);
+                Assert.True(TestEnv.Pump(ended, 20000));
+                Assert.InRange((DateTime.Now - start).TotalSeconds, 12.7, 16);
                 Assert.True(scanningDuringPass);
                 Assert.False(BluetoothScan.IsScanning);
+                string both = bob + "=Bob's phone," + carol + "=Carol's phone new 2";
                 lock (events)
                 {
-                    Assert.Equal("started", events[0]);
-                    Assert.Equal("finished", events[events.Count - 1]);
-                    Assert.True(events.Count >= 4 && events.Count % 2 == 0);
-                    for (int i = 1; i < events.Count - 1; i += 2)
-                    {
-                        Assert.Equal("pass", events[i]);
-                        Assert.Equal("found", events[i + 1]);
-                    }
+                    Assert.Equal(new[] { "started", "pass", both, "pass", both, "finished" }, events);
                     events.Clear();
+                }
+                Assert.Equal(2, Program.HooCountAtCurrentLocation);
+                Assert.Equal("Bob's phone", Program.Devices[bob].Name);
+                Assert.Equal("Carol's phone", Program.Devices[carol].Name);
+                string[] queued = File.ReadAllLines(Directory.GetFiles(data, "comms_*.txt")[0]);
+                foreach (string address in new[] { bob, carol })
+                {
+                    Assert.Equal(2, Array.FindAll(queued, l => l.StartsWith("s\t" + address + "\t") && l.Contains("\t" + cell + "\t")).Length);
                 }
                 // The thread clears itself just after ScanFinished; a Scan before that only
                 // extends the old one.
@@ -62,17 +76,22 @@ namespace Melvolio.Tests
 
                 Settings.ScanDuration = TimeSpan.FromMinutes(5);
                 BluetoothScan.Scan();
-                Assert.True(TestEnv.Pump(() => { lock (events) { return events.Contains("found"); } }));
-                Assert.True(BluetoothScan.IsScanning);
+                Assert.True(TestEnv.Pump(() => { lock (events) { return events.Contains("pass"); } }));
                 BluetoothScan.CancelScanning();
-                Assert.True(TestEnv.Pump(ended, 5000));
+                Assert.True(BluetoothScan.IsScanning);
+                Assert.True(TestEnv.Pump(ended, 10000));
                 Assert.False(BluetoothScan.IsScanning);
                 Assert.False(BluetoothScan.IsCancelling);
+                lock (events)
+                {
+                    Assert.Equal(new[] { "started", "pass", both, "finished" }, events);
+                }
             }
             finally
             {
                 BluetoothScan.CancelScanning();
                 TestEnv.Pump(() => TestEnv.Get<Thread>(typeof(BluetoothScan), "s_thread") == null);
+                Environment.SetEnvironmentVariable("MELVOLIO_BT_DEVICES", null);
                 BluetoothScan.ScanStarted -= started;
                 BluetoothScan.ScanFinished -= finished;
                 BluetoothScan.ScanStartedScan -= passStarted;

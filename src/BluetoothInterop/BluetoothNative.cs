@@ -141,14 +141,14 @@ namespace BluetoothInterop
             public uint port;
 
             /// <summary>
-            /// Twelve hex digits: four from Data1, then eight from btAddr2, each zero-padded on the
+            /// Twelve hex digits: four from btAddr2, then eight from btAddr1, each zero-padded on the
             /// left.
             /// </summary>
             public string Address
             {
                 get
                 {
-                    return Data1.ToString("X").PadLeft(4, '0') + btAddr2.ToString("X").PadLeft(8, '0');
+                    return btAddr2.ToString("X").PadLeft(4, '0') + btAddr1.ToString("X").PadLeft(8, '0');
                 }
             }
 

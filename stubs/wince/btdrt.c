@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Windows CE Bluetooth stack library btdrt.dll (only the entry points the app
  * imports). The local radio is running, with the address from MELVOLIO_BT_ADDRESS (12 hex
- * digits, default "0022FD000001"). No remote device is ever in range: PINs are only kept in a
+ * digits, default "0022FD000001"). No remote device ever connects: PINs are only kept in a
  * table, and every call that needs the remote device fails.
  * Addresses are 6 bytes, least significant first.
  */
