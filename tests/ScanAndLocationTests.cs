@@ -43,7 +43,8 @@ namespace Melvolio.Tests
             try
             {
                 string data = CommsTests.Fresh();
-                Environment.SetEnvironmentVariable("MELVOLIO_BT_DEVICES", bob + "=Bob's phone," + carol + "=Carol's phone");
+                string inRange = bob + "=Bob's phone," + carol + "=Carol's phone";
+                Environment.SetEnvironmentVariable("MELVOLIO_BT_DEVICES", inRange);
                 TestEnv.SetStatic(typeof(Program), "cellId", cell);
                 Program.ResetLocation();
                 // Each inquiry takes 5 x 1.28 s, so the first pass ends before the end time and
@@ -56,7 +57,7 @@ namespace Melvolio.Tests
                 Assert.InRange((DateTime.Now - start).TotalSeconds, 12.7, 16);
                 Assert.True(scanningDuringPass);
                 Assert.False(BluetoothScan.IsScanning);
-                string both = bob + "=Bob's phone," + carol + "=Carol's phone new 2";
+                string both = inRange + " new 2";
                 lock (events)
                 {
                     Assert.Equal(new[] { "started", "pass", both, "pass", both, "finished" }, events);
