@@ -331,8 +331,8 @@ namespace Melvolio.Tests
         }
 
         /// <summary>
-        /// Runs body on a Scan window on the platform, then stops the scan while the window can
-        /// still take the scan's finish notice, and closes it with OK.
+        /// Runs body on a Scan window on the platform, closes it with OK as Start does, and then
+        /// stops the scan.
         /// </summary>
         private static void WithScan(string platform, Action<FormScan> body)
         {
@@ -345,8 +345,8 @@ namespace Melvolio.Tests
                 }
                 finally
                 {
-                    StopScan();
                     CloseWith(scan, DialogResult.OK);
+                    StopScan();
                 }
             }
         }
@@ -393,6 +393,48 @@ namespace Melvolio.Tests
             finally
             {
                 TestEnv.SetStatic(typeof(LeagueTable.DeviceInfo), "platform", platform);
+            }
+        }
+
+        /// <summary>
+        /// Stop, on a Scan window opened during a scan, cancels the scan and closes the window,
+        /// and the scan's finish, raised later on the scanning thread, no longer reaches it.
+        /// </summary>
+        [Fact]
+        public void ScanStopClosesTheWindowAndTheScanFinishesWithoutIt()
+        {
+            TestEnv.NewHome();
+            Assert.True(StopScan());
+            Settings.ScanDuration = TimeSpan.FromMinutes(5);
+            Settings.MarkUserInteraction();
+            BluetoothScan.Scan();
+            try
+            {
+                Assert.True(TestEnv.Pump(() => BluetoothScan.IsScanning));
+                DialogResult result = DialogResult.None;
+                WhileModal(d => TestEnv.Get<MenuItem>(d, "menuItemStop").PerformClick(), () => result = new FormScan().ShowDialog());
+                Assert.Equal(DialogResult.Cancel, result);
+                Assert.True(BluetoothScan.IsCancelling);
+
+                Exception error = null;
+                Thread finish = new Thread(() =>
+                {
+                    try
+                    {
+                        BluetoothScan.OnScanFinished();
+                    }
+                    catch (Exception ex)
+                    {
+                        error = ex;
+                    }
+                });
+                finish.Start();
+                finish.Join();
+                Assert.Null(error);
+            }
+            finally
+            {
+                StopScan();
             }
         }
     }

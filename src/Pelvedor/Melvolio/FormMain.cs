@@ -32,6 +32,7 @@ namespace Pelvedor.Melvolio
         private IAnimationControl[] lists;
         private string[] listTitles;
         private int currentList;
+        private bool wasScanning;
 
         private delegate void ScanResultsCallback(List<Device> devices);
         private delegate void NewMessageCallback(ChatMessage msg);
@@ -274,11 +275,13 @@ namespace Pelvedor.Melvolio
             this.header.NumNewHoos = Program.NewHooCountAtCurrentLocation;
             this.header.HoosPerHour = Program.HoosPerHour;
             this.header.Text2 = this.currentList == 1 ? Program.MelvolioComms.Status : Settings.Location;
-            if (BluetoothScan.IsScanning)
+            if (BluetoothScan.IsScanning || this.wasScanning)
             {
-                // The time left is drawn on every paint.
+                // The time left is drawn on every paint; once more after the scan has ended puts
+                // the location back in its place.
                 this.header.Invalidate();
             }
+            this.wasScanning = BluetoothScan.IsScanning;
         }
 
         public DialogResult MyShowDialog(Form frm)

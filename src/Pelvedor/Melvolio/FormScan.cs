@@ -108,8 +108,7 @@ namespace Pelvedor.Melvolio
                 this.autoCompleteTextBox1.Focus();
             }
 
-            // Subscribed on every load, but removed only in FormScan_Closing when the form closes
-            // with OK.
+            // Subscribed on every load and removed in FormScan_Closing on every close.
             BluetoothScan.ScanFinished += new System.EventHandler(BluetoothScan_ScanFinished);
 
             this.SetMenuStates();
@@ -273,12 +272,13 @@ namespace Pelvedor.Melvolio
 
         private void FormScan_Closing(object sender, CancelEventArgs e)
         {
+            BluetoothScan.ScanFinished -= new System.EventHandler(BluetoothScan_ScanFinished);
+
             // Only an OK close records interaction, reapplies settings and saves the location
             // list. Cancel keeps none of the edits.
             if (this.DialogResult == DialogResult.OK)
             {
                 Settings.MarkUserInteraction();
-                BluetoothScan.ScanFinished -= new System.EventHandler(BluetoothScan_ScanFinished);
 
                 // When not scanning, menuItemStart_Click has already called Start, so Start runs
                 // once either way.
