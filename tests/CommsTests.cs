@@ -117,6 +117,13 @@ namespace Melvolio.Tests
                 Assert.True(Math.Abs(Program.ServerToClientOffset.TotalSeconds) < 30, Program.ServerToClientOffset.ToString());
                 Assert.Equal(new[] { "first" }, ChatsFor(B));
 
+                // A poll after a sent file sends nothing of that file again.
+                Program.MelvolioComms.Enqueue(new Sighting(B, Program.MelvolioTime, "Park", "", "", 0, "b"));
+                Program.MelvolioComms.Send();
+                FiveMinutesLater();
+                Program.MelvolioComms.Send();
+                Assert.Equal(1, TestEnv.Get<System.Collections.IList>(server.Instance, "sightings").Count);
+
                 Settings.UseComms = false;
                 Program.MelvolioComms.Enqueue(Chat("second"));
                 DateTime lastSent = Program.MelvolioComms.LastSentTime;

@@ -242,6 +242,11 @@ namespace Melvolio.Tests
                 Program.MelvolioComms.Send();
                 Assert.Equal("Bea", device.Profile.Name);
                 Assert.Equal("Bea", Program.Adopted[b].Name);
+
+                // A step that fails, here the photo cache, ends neither the poll nor the app.
+                Directory.Delete(Path.Combine(Settings.AppDataFolder, "cache"), true);
+                File.WriteAllText(Path.Combine(Settings.AppDataFolder, "cache"), "");
+                TestEnv.Call(typeof(Program), "pollAppServer", (object)null);
             }
         }
 

@@ -192,6 +192,7 @@ namespace Pelvedor.Melvolio
                 catch (Exception ex)
                 {
                     Trace.WriteCrash("Bluetooth scan failed {0}", ex);
+                    BluetoothInterop.BluetoothNative.StopInquiry();
                     // Ends the loop after this pass. Devices already collected are still reported
                     // and queued. timeEnd stays equal to timeStart, so the pass counts as 0 s.
                     m_cancelScanning = true;

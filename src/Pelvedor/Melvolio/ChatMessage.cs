@@ -106,12 +106,12 @@ namespace Pelvedor.Melvolio
 		}
 
 		/// <summary>
-		/// Tab-separated: "m", time to the second, text, id, to-address, from-address. ReadFromText
-		/// signs exactly this string.
+		/// Tab-separated: "m", time to the second, text (escaped), id, to-address, from-address.
+		/// ReadFromText signs exactly this string.
 		/// </summary>
 		public override string ToString()
 		{
-			return string.Format("m\t{0:yyyyMMddHHmmss}\t{1}\t{2}\t{3}\t{4}", When, Text, Id, DeviceAddress, FromAddress);
+			return string.Format("m\t{0:yyyyMMddHHmmss}\t{1}\t{2}\t{3}\t{4}", When, Escape(Text), Id, DeviceAddress, FromAddress);
 		}
 
         /// <summary>
@@ -149,7 +149,7 @@ namespace Pelvedor.Melvolio
 
                 string[] parts = data.Split('\t');
                 m.when = DateTime.ParseExact(parts[1], "yyyyMMddHHmmss", null);
-                m.text = parts[2];
+                m.text = Unescape(parts[2]);
                 m.id = parts[3];
                 m.DeviceAddress = parts[4];
                 m.FromAddress = parts[5];

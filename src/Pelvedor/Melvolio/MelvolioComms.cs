@@ -220,9 +220,18 @@ namespace Pelvedor.Melvolio
 
                             //if success, delete the comms file
                             Trace.Write("success, deleting file {0}", filePath);
-                            if (sr != null)
-                                sr.Close();
-                            File.Delete(filePath);
+                            //under the file mutex, so nothing is appended between close and delete
+                            m_fileMutex.WaitOne();
+                            try
+                            {
+                                if (sr != null)
+                                    sr.Close();
+                                File.Delete(filePath);
+                            }
+                            finally
+                            {
+                                m_fileMutex.ReleaseMutex();
+                            }
                         }
 
                     }
@@ -271,7 +280,8 @@ namespace Pelvedor.Melvolio
 
                     if (n == 0)
                     {
-                        //no messages - poll
+                        //no messages - poll, without what the last file left in the list
+                        m_pMelvolio.Clear();
                         DoComms();
 
                         //clear the message object for next time
@@ -349,7 +359,7 @@ namespace Pelvedor.Melvolio
                                 TextReader reader = new StringReader(responseString);
                                 MelvolioMessageList tmp = (MelvolioMessageList)y.Deserialize(System.Xml.XmlReader.Create(reader, new System.Xml.XmlReaderSettings() { ProhibitDtd = true }));
                                 //add attention message if necessary
-                                if (!string.IsNullOrEmpty(tmp.ClientVersion) && String.Compare(tmp.ClientVersion, Assembly.GetExecutingAssembly().GetName().Version.ToString()) > 0)
+                                if (!string.IsNullOrEmpty(tmp.ClientVersion) && new Version(tmp.ClientVersion).CompareTo(Assembly.GetExecutingAssembly().GetName().Version) > 0)
                                 {
                                     Settings.ClientVersionAvailableForDownload = tmp.ClientVersion;
                                     bool alreadySeenRecently = false;

@@ -224,8 +224,8 @@ namespace Pelvedor.Melvolio
 
         static void pollAppServer(object param)
         {
-            // There is no catch: the finally re-arms the timer even when a step throws, and the
-            // exception still leaves the callback.
+            // A step that throws is caught and logged, since an exception leaving a timer
+            // callback ends the app; the finally re-arms the timer either way.
             try
             {
                 // request profiles for the adopted devices
@@ -246,6 +246,10 @@ namespace Pelvedor.Melvolio
 
                 // clean any old images off the disk
                 BitmapCache.Clearout(false);
+            }
+            catch (Exception ex)
+            {
+                Trace.Write("poll Ex:{0}", ex);
             }
             finally
             {
@@ -306,6 +310,10 @@ namespace Pelvedor.Melvolio
             try
             {
                 MelvolioComms.Send();
+            }
+            catch (Exception ex)
+            {
+                Trace.Write("comms Ex:{0}", ex);
             }
             finally
             {
