@@ -198,6 +198,10 @@ namespace Melvolio.Tests
                     TestEnv.Get<CheckBox2>(options, "m_chkUseComms").Checked = false;
                     TestEnv.Get<CheckBox2>(options, "m_chkInvis").Checked = true;
                     CloseWith(options, DialogResult.OK);
+
+                    // The soft keyboard shown after the form has closed leaves the form alone.
+                    TestEnv.Get<Microsoft.WindowsCE.Forms.InputPanel>(options, "m_inputPanel").Enabled = true;
+                    Assert.Equal(1, TestEnv.Get<Panel>(options, "m_panelSip").Height);
                 }
                 Assert.False(Settings.UseComms);
                 Assert.Equal(RadioMode.Connectable, radio.Mode);

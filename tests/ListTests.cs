@@ -59,6 +59,11 @@ namespace Melvolio.Tests
                 Assert.Equal(1, list.SelectedIndex);
                 list.SelectedItem = Row("b", 0);
                 Assert.Equal(1, list.SelectedIndex);
+
+                // Removing a row above the selection keeps the same row selected.
+                list.Select(2);
+                list.Remove(0);
+                Assert.Equal("c", list.SelectedItem.Row1);
             }
         }
 

@@ -234,6 +234,21 @@ namespace Melvolio.Tests
                     form.Close();
                 }
                 Assert.Single(Program.Adopted, d => d.Address == b);
+
+                // With nothing to show, Return and Send open nothing; a row with no phone can't
+                // be sent a message.
+                using (FormProfileCarousel empty = new FormProfileCarousel(null, new List<CustomListItem>()))
+                {
+                    TestEnv.Call(empty, "OnKeyDown", new KeyEventArgs(Keys.Return));
+                    TestEnv.Call(empty, "miSend_Click", null, EventArgs.Empty);
+                }
+                CustomListItem row = new CustomListItem();
+                using (FormProfileCarousel form = new FormProfileCarousel(row, new List<CustomListItem> { row }))
+                {
+                    form.Show();
+                    Assert.True(TestEnv.Pump(() => form.Created));
+                    Assert.False(TestEnv.Get<MenuItem>(form, "miSend").Enabled);
+                }
                 Program.Adopted.Save(false, "");
                 Assert.True(DeviceList.Load("adopted.xml").Contains(b));
 

@@ -9,9 +9,9 @@ namespace Microsoft.WindowsCE.Forms
 {
     /// <summary>
     /// The soft input panel (on-screen keyboard). It starts disabled; setting Enabled to a new
-    /// value raises EnabledChanged.
+    /// value raises EnabledChanged. Like the real one it is a component, released by Dispose.
     /// </summary>
-    public class InputPanel
+    public class InputPanel : System.ComponentModel.Component
     {
         /// <summary>
         /// Height of the keyboard area at the bottom of the primary screen.

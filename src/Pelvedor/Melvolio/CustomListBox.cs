@@ -529,6 +529,7 @@ namespace Pelvedor.Melvolio
                 width = Width;
                 height = Height;
             }
+            base.OnResize(e);
         }
 
         private DateTime lastSortTime = DateTime.MinValue;
@@ -644,10 +645,15 @@ namespace Pelvedor.Melvolio
                 itemList.Insert(index, itm);
                 itm.Changed += ListItemChanged;
                 UpdateLayout();
-                // The inserted item is selected only when nothing was selected before.
+                // The inserted item is selected only when nothing was selected before; an item
+                // inserted at or above the selection moves the selection down with its item.
                 if (hotIndex < 0)
                 {
                     SelectedIndex = index;
+                }
+                else if (index <= hotIndex)
+                {
+                    hotIndex++;
                 }
 
                 Invalidate();
@@ -662,10 +668,14 @@ namespace Pelvedor.Melvolio
             {
                 itemList.RemoveAt(index);
                 // Removing the selected item selects the one before it, except when it was the
-                // first item.
+                // first item. Removing an item above the selection keeps the same item selected.
                 if (hotIndex == index && index > 0)
                 {
                     SelectedIndex = index - 1;
+                }
+                else if (hotIndex > index)
+                {
+                    hotIndex--;
                 }
                 UpdateLayout();
                 Invalidate();
@@ -859,10 +869,16 @@ namespace Pelvedor.Melvolio
         public void Sort()
         {
             // Does nothing until Sort(SortDirection) or SortByName has set a comparer.
-            // List<T>.Sort is unstable, so equal items may swap places.
+            // List<T>.Sort is unstable, so equal items may swap places. The selection follows
+            // its item.
             if (sortComparer != null)
             {
+                CustomListItem selected = SelectedItem;
                 itemList.Sort(sortComparer);
+                if (selected != null)
+                {
+                    hotIndex = itemList.IndexOf(selected);
+                }
             }
         }
 

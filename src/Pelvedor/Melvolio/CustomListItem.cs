@@ -155,6 +155,7 @@ namespace Pelvedor.Melvolio
                     // starts 12 pixels down.
                     gr.DrawImage(image, new Rectangle(drawRect.Left + listBox.Column1, drawRect.Top + (drawRect.Height - image.Height) / 2,
                         image.Width, image.Height), 0, 0, image.Width, image.Height, GraphicsUnit.Pixel, attrib);
+                    attrib.Dispose();
                 }
                 if (listBox.ShowNumbers)
                 {

@@ -202,6 +202,7 @@ namespace Pelvedor.Melvolio
                     gr.DrawImage((Image)b,
                             new Rectangle(x, drawRect.Top + 4, b.Width, b.Height),
                             0, 0, b.Width, b.Height, GraphicsUnit.Pixel, imageAttributes);
+                    imageAttributes.Dispose();
                 }
             }
             

@@ -66,6 +66,8 @@ namespace Pelvedor.Melvolio
             {
                 Font normal = new Font("Microsoft Sans Serif", size, FontStyle.Regular);
                 Font bold = new Font("Microsoft Sans Serif", size, FontStyle.Bold);
+                SolidBrush black = new SolidBrush(Color.Black);
+                SolidBrush gray = new SolidBrush(Color.DarkGray);
 
                 SizeF metricsb = gr.MeasureString(version, bold);
                 SizeF metricsn = gr.MeasureString("© 2008 Contoso. All rights reserved", normal);
@@ -77,8 +79,8 @@ namespace Pelvedor.Melvolio
                         metricsn.Width + 8 < clientSize.Width)
                         || size < 6)
                     {
-                        gr.DrawString(version, bold, new SolidBrush(Color.Black), (clientSize.Width - metricsb.Width) / 2, clientSize.Height - metricsb.Height - metricsn.Height - 24);
-                        gr.DrawString("© 2008 Contoso. All rights reserved", normal, new SolidBrush(Color.DarkGray), (clientSize.Width - metricsn.Width) / 2, clientSize.Height - metricsn.Height - 12);
+                        gr.DrawString(version, bold, black, (clientSize.Width - metricsb.Width) / 2, clientSize.Height - metricsb.Height - metricsn.Height - 24);
+                        gr.DrawString("© 2008 Contoso. All rights reserved", normal, gray, (clientSize.Width - metricsn.Width) / 2, clientSize.Height - metricsn.Height - 12);
                         done = true;
                     }
                 }
@@ -88,8 +90,8 @@ namespace Pelvedor.Melvolio
                     if ((metricsb.Width + metricsn.Width + 14 < clientSize.Width)
                         || size < 6)
                     {
-                        gr.DrawString(version, bold, new SolidBrush(Color.Black), 4, clientSize.Height - metricsb.Height - 12);
-                        gr.DrawString("© 2008 Contoso. All rights reserved", normal, new SolidBrush(Color.DarkGray), clientSize.Width - metricsn.Width - 4, clientSize.Height - metricsb.Height - 12);
+                        gr.DrawString(version, bold, black, 4, clientSize.Height - metricsb.Height - 12);
+                        gr.DrawString("© 2008 Contoso. All rights reserved", normal, gray, clientSize.Width - metricsn.Width - 4, clientSize.Height - metricsb.Height - 12);
                         done = true;
                     }
                 }
@@ -99,6 +101,8 @@ namespace Pelvedor.Melvolio
 
                 normal.Dispose();
                 bold.Dispose();
+                black.Dispose();
+                gray.Dispose();
             }
         }
 

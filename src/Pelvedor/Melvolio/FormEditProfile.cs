@@ -309,6 +309,11 @@ namespace Pelvedor.Melvolio
 		/// </summary>
 		private void FormEditProfile_Closing(object sender, CancelEventArgs f)
 		{
+			if (inputPanel != null)
+			{
+				((InputPanel) inputPanel).EnabledChanged -= new EventHandler(ControlBox_EnabledChanged);
+				((InputPanel) inputPanel).Dispose();
+			}
 			if (DialogResult == DialogResult.OK)
 			{
 				this.txtName.Text = this.txtName.Text.Trim();

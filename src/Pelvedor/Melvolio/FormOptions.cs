@@ -45,6 +45,7 @@ namespace Pelvedor.Melvolio
             m_bluetoothDiscoverableSetting.Changed += new ChangeEventHandler(OnDiscoverableChanged);
 
             UpdateBluetoothStatus();
+            m_chkUseComms.Checked = Settings.UseComms;
         }
 
         private delegate void RefreshCallback();
@@ -59,7 +60,6 @@ namespace Pelvedor.Melvolio
             {
                 // The cloak box is the inverse of discoverability.
                 m_chkInvis.Checked = !SystemState.BluetoothStateDiscoverable;
-                m_chkUseComms.Checked = Settings.UseComms;
             }
         }
 
@@ -107,6 +107,14 @@ namespace Pelvedor.Melvolio
 
         private void OnClosing(object sender, System.ComponentModel.CancelEventArgs e)
         {
+            InputPanel inputPanel = m_inputPanel as InputPanel;
+            if (inputPanel != null)
+            {
+                inputPanel.EnabledChanged -= OnSipChanged;
+                inputPanel.Dispose();
+            }
+            m_bluetoothDiscoverableSetting.Changed -= new ChangeEventHandler(OnDiscoverableChanged);
+
             // Only OK writes settings. Cancel closes with nothing changed.
             if (this.DialogResult == DialogResult.OK)
             {

@@ -34,6 +34,11 @@ namespace Pelvedor.Melvolio
             {
                 components.Dispose();
             }
+            // Closed by any other way than Done, the form still listens to the profile.
+            if (disposing && this._device != null && this._device.Profile != null)
+            {
+                this._device.Profile.Changed -= _device_ProfileChanged;
+            }
 
             base.Dispose(disposing);
         }
@@ -423,6 +428,7 @@ namespace Pelvedor.Melvolio
             
             FormConversation f = new FormConversation(c);
             this.MyShowDialog(f);
+            f.Dispose();
         }
 
         public DialogResult MyShowDialog(Form frm)

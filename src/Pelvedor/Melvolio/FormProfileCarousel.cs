@@ -58,7 +58,7 @@ namespace Pelvedor.Melvolio
                 carousel.MoveLeft();
             }
 
-            if (e.KeyCode == Keys.Return)
+            if (e.KeyCode == Keys.Return && carousel.SelectedItem != null)
             {
                 FormProfile frm = new FormProfile(carousel.SelectedItem.Device);
                 frm.Owner = this;
@@ -67,6 +67,7 @@ namespace Pelvedor.Melvolio
                 Settings.MarkUserInteraction();
                 frm.ShowDialog();
                 Settings.MarkUserInteraction();
+                frm.Dispose();
             }
         }
 
@@ -83,10 +84,9 @@ namespace Pelvedor.Melvolio
             header1.Text = carousel.SelectedItem.Row1;
             header1.Text2 = carousel.SelectedItem.Row2;
 
-            // Sending is disabled only when the item is this phone's own address; items without a
-            // device keep it enabled.
-            miSend.Enabled = carousel.SelectedItem.Device == null
-                || carousel.SelectedItem.Device.Address != Program.BluetoothAddress;
+            // Sending is disabled when the item has no device or is this phone's own address.
+            miSend.Enabled = carousel.SelectedItem.Device != null
+                && carousel.SelectedItem.Device.Address != Program.BluetoothAddress;
             // Adopt is disabled only for this phone's own address when it is not already in
             // Adopted.
             miAdopt.Enabled = carousel.SelectedItem.Device == null
@@ -119,7 +119,11 @@ namespace Pelvedor.Melvolio
 
         private void miSend_Click(object sender, System.EventArgs e)
         {
-            MyShowDialog(new FormConversation(ConversationList.GetConversation(carousel.SelectedItem.Device)));
+            // With no selection the menu keeps its last state, so the click can come with none.
+            if (carousel.SelectedItem != null && carousel.SelectedItem.Device != null)
+            {
+                MyShowDialog(new FormConversation(ConversationList.GetConversation(carousel.SelectedItem.Device)));
+            }
         }
 
         /// <summary>

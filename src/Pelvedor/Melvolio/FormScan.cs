@@ -30,6 +30,7 @@ namespace Pelvedor.Melvolio
         private ComboBox cmbScan;
         private Panel panelSip;
         private bool isCustomPlatform;
+        private bool startCalled;
         private object inputPanel;
         private Header header;
         private AutoCompleteTextBox autoCompleteTextBox1;
@@ -199,6 +200,7 @@ namespace Pelvedor.Melvolio
                     this.txtLocation.Text = this.txtLocation.Text.Trim();
                 }
                 this.Start();
+                this.startCalled = true;
             }
             this.DialogResult = DialogResult.OK;
         }
@@ -273,6 +275,11 @@ namespace Pelvedor.Melvolio
         private void FormScan_Closing(object sender, CancelEventArgs e)
         {
             BluetoothScan.ScanFinished -= new System.EventHandler(BluetoothScan_ScanFinished);
+            if (this.inputPanel != null)
+            {
+                (this.inputPanel as InputPanel).EnabledChanged -= new EventHandler(this.inputPanel_EnabledChanged);
+                (this.inputPanel as InputPanel).Dispose();
+            }
 
             // Only an OK close records interaction, reapplies settings and saves the location
             // list. Cancel keeps none of the edits.
@@ -280,9 +287,9 @@ namespace Pelvedor.Melvolio
             {
                 Settings.MarkUserInteraction();
 
-                // When not scanning, menuItemStart_Click has already called Start, so Start runs
-                // once either way.
-                if (BluetoothScan.IsScanning) this.Start();
+                // Unless menuItemStart_Click has already called Start, Start runs here, so it
+                // runs once either way.
+                if (BluetoothScan.IsScanning && !this.startCalled) this.Start();
 
                 LocationList.Save();
             }

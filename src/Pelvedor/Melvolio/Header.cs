@@ -133,6 +133,8 @@ namespace Pelvedor.Melvolio
                 if (!m_scanning && !m_commsing)
                 {
                     m_timer.Change(Timeout.Infinite, Timeout.Infinite);
+                    // Clears the last comms frame, as ScanFinishedScan does for the scan.
+                    RefreshSprites(null);
                 }
             }
             catch (ObjectDisposedException)
@@ -209,7 +211,7 @@ namespace Pelvedor.Melvolio
 
         /// <summary>
         /// One 200 ms tick. Only the sprites that are active get invalidated, then the one-shot
-        /// timer is re-armed.
+        /// timer is re-armed while either is.
         /// </summary>
         private void TimerCallback(object state)
         {
@@ -229,7 +231,11 @@ namespace Pelvedor.Melvolio
                     {
                         Invalidate(new Rectangle(m_pointComms.X, m_pointComms.Y, m_sizeComms.Width, m_sizeComms.Height));
                     }
-                    m_timer.Change(200, Timeout.Infinite);
+                    // A tick queued before both animations stopped does not start the timer again.
+                    if (m_scanning || m_commsing)
+                    {
+                        m_timer.Change(200, Timeout.Infinite);
+                    }
                 }
             }
             catch (ObjectDisposedException)

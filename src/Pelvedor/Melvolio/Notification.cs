@@ -65,6 +65,8 @@ namespace Pelvedor.Melvolio
             // Only "PocketPC" gets the popup; every other platform falls back to the tray icon.
             if (AppInfo.DeviceInfo.Platform == "PocketPC")
             {
+                // The popup shown before is taken down, so Remove always reaches the one showing.
+                Remove();
                 notification = new NotificationWithSoftKeys
                 {
                     Icon = Program.Icon,
