@@ -233,7 +233,7 @@ namespace BluetoothInterop
             public uint LAP = 0x9E8B33;
             [FieldOffset(4)]
             public byte length = 0x0A;
-            [FieldOffset(8)]
+            [FieldOffset(5)]
             public byte num_responses = 0x14;
         }
 
@@ -468,7 +468,10 @@ namespace BluetoothInterop
             }
 
             byte[] LocalAddress = new byte[8];
-            ReadLocalAddress(LocalAddress);
+            if (ReadLocalAddress(LocalAddress) != 0)
+            {
+                throw new System.Exception("Bluetooth start-up problem: could not read the local address");
+            }
             // Bytes 5 down to 0 become twelve hex digits without separators, e.g. 56 34 12 EF CD
             // AB gives "ABCDEF123456". This differs from BtDeviceInfo.Address, which uses colons.
             localAddress = LocalAddress[5].ToString("X").PadLeft(2, '0') +
@@ -521,6 +524,7 @@ namespace BluetoothInterop
             }
             finally
             {
+                LocalFree(querySetPointer);
                 // LocalFree returns null on success, so a non-null result is reported as a
                 // Win32Exception.
                 if (LocalFree(queryDevicePointer) != IntPtr.Zero)

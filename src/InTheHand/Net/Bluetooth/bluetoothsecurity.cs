@@ -152,13 +152,25 @@ namespace InTheHand.Net.Bluetooth
 		{
 			// Ignore the return code, don't care if the pin was already removed.
 			RevokePin( device );
-			// Opened writable so the device subtree can be deleted. False means the parent key is
-			// missing.
+			// Opened writable so the device subtree can be deleted. False means the parent key or
+			// the device's key is missing.
 			RegistryKey deviceKey = Registry.LocalMachine.OpenSubKey(@"\SOFTWARE\Microsoft\Bluetooth\Device", true);
 			if( deviceKey != null ) 
 			{
-				deviceKey.DeleteSubKeyTree( device.ToString() );
-				return true;
+				try
+				{
+					deviceKey.DeleteSubKeyTree( device.ToString() );
+					return true;
+				}
+				catch( ArgumentException )
+				{
+					// No key for this device.
+					return false;
+				}
+				finally
+				{
+					deviceKey.Close();
+				}
 			}
 			else 
 			{
