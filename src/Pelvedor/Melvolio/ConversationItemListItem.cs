@@ -13,10 +13,10 @@ namespace Pelvedor.Melvolio
 		private Conversation conversation;
 		private ChatMessage conversationItem;
 
-		public ConversationItemListItem(Conversation conversation, ChatMessage conservsationItem)
+		public ConversationItemListItem(Conversation conversation, ChatMessage conversationItem)
 		{
 			this.Conversation = conversation;
-			this.ConversationItem = conservsationItem;
+			this.ConversationItem = conversationItem;
 			this.Height = DeviceInfo.Scale(70);
 		}
 
@@ -81,7 +81,7 @@ namespace Pelvedor.Melvolio
             // of it.
             int x = drawRect.Right - (int)size.Width - 8;
 
-		    gr.DrawString(s, listBox.ValueFont, br, x, (int)(drawRect.Top + listBox.Row1));
+		    gr.DrawString(s, listBox.ValueFont, br, x, drawRect.Top + listBox.Row1);
 
             // Incoming messages show the other party's name and outgoing ones show the own profile
             // name. Unread messages use NameFont.

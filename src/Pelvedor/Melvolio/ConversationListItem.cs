@@ -12,9 +12,9 @@ namespace Pelvedor.Melvolio
 	{
 		private Conversation conversation;
 
-		public ConversationListItem(Conversation conservation)
+		public ConversationListItem(Conversation conversation)
 		{
-			this.Conversation = conservation;
+			this.Conversation = conversation;
 			this.Height = DeviceInfo.Scale(42);
 		}
 
@@ -74,7 +74,7 @@ namespace Pelvedor.Melvolio
                 string timeStr = Program.TimeSpanString(Program.MelvolioTime, item.When);
                 SizeF size = gr.MeasureString(timeStr, Program.SmallNormalFont);
                 ticksX = drawRect.Right - (int)size.Width - 8;
-                gr.DrawString(timeStr, Program.SmallNormalFont, br, ticksX, (int)(drawRect.Top + listBox.Row1));
+                gr.DrawString(timeStr, Program.SmallNormalFont, br, ticksX, drawRect.Top + listBox.Row1);
 
                 if (Height > listBox.Row2 + 10)
                     DeviceInfo.DrawText(gr, item.Text, Program.SmallItalicFont, br, new Rectangle(drawRect.Left + DeviceInfo.Scale(listBox.Column1), drawRect.Top + DeviceInfo.Scale(listBox.Row2), drawRect.Width - DeviceInfo.Scale(listBox.Column1), drawRect.Height));

@@ -98,7 +98,7 @@ namespace Pelvedor.Melvolio
             {
                 if (index < itemList.Count)
                 {
-                    return (CustomListItem)itemList[index];
+                    return itemList[index];
                 }
                 return null;
             }
@@ -415,7 +415,7 @@ namespace Pelvedor.Melvolio
             }
         }
 
-        private Point lastMouseDown = new Point(0, 0);
+        private Point lastMouseUp = new Point(0, 0);
         private int tickUp = 0;
 
         protected override void OnMouseUp(MouseEventArgs e)
@@ -424,7 +424,7 @@ namespace Pelvedor.Melvolio
 
             // A double tap is a mouse-up within 100 pixels (summed X and Y distance) and 500 ms of
             // the previous mouse-up, while the selection is in range.
-            if ((Math.Abs(lastMouseDown.Y - e.Y) + Math.Abs(lastMouseDown.X - e.X)) < 100 &&
+            if ((Math.Abs(lastMouseUp.Y - e.Y) + Math.Abs(lastMouseUp.X - e.X)) < 100 &&
                 (Environment.TickCount - tickUp) < 500 &&
                 SelectedIndex < itemList.Count && SelectedIndex >= 0)
             {
@@ -432,8 +432,8 @@ namespace Pelvedor.Melvolio
             }
 
             // Stores this release as the reference point for the next double-tap test.
-            lastMouseDown.Y = e.Y;
-            lastMouseDown.X = e.X;
+            lastMouseUp.Y = e.Y;
+            lastMouseUp.X = e.X;
             tickUp = Environment.TickCount;
 
         }
@@ -825,8 +825,7 @@ namespace Pelvedor.Melvolio
 
             POINT[] mousePt = new POINT[3];
             int ptReturnedCount = 0;
-            int mousePtLength = mousePt.Length;
-            if (CustomListBox.GetMouseMovePoints(mousePt, mousePtLength, ref ptReturnedCount))
+            if (CustomListBox.GetMouseMovePoints(mousePt, mousePt.Length, ref ptReturnedCount))
             {
                 // Only the first of up to three buffered points is used, scaled down by 4. If the
                 // call fails, the point (0,0) is returned.

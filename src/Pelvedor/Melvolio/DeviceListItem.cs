@@ -19,7 +19,7 @@ namespace Pelvedor.Melvolio
             MaskColor = System.Drawing.Color.White;
             // Device changes are passed on through OnChanged; the device holds a reference to this
             // item while subscribed.
-            _device.Changed += Changed;
+            _device.Changed += Device_Changed;
         }
 
         public override Device Device
@@ -129,12 +129,12 @@ namespace Pelvedor.Melvolio
 
         private static readonly Brush brSelected = new SolidBrush(Color.White);
         private static readonly Brush brUnselected = new SolidBrush(Color.Black);
-        private static readonly Brush brUnselectedHunter = new SolidBrush(Color.Gray);
+        private static readonly Brush brUnselectedNonHunter = new SolidBrush(Color.Gray);
 
 
-        private static readonly Font selectedFont = Program.SmallBoldFont;
-        private static readonly Font selectedFont2 = Program.SmallItalicFont;
-        private static readonly Font unselectedFont = Program.SmallNormalFont;
+        private static readonly Font hunterFont = Program.SmallBoldFont;
+        private static readonly Font row2Font = Program.SmallItalicFont;
+        private static readonly Font nonHunterFont = Program.SmallNormalFont;
 
         public override void Paint(Graphics gr, CustomListBox listBox, int n, bool selected, Rectangle drawRect)
         {
@@ -146,15 +146,15 @@ namespace Pelvedor.Melvolio
             if (isHunter)
             {
                 br = selected ? brSelected : brUnselected;
-                f = selectedFont;
+                f = hunterFont;
             }
             else
             {
-                br = selected ? brSelected : brUnselectedHunter;
-                f = unselectedFont;
+                br = selected ? brSelected : brUnselectedNonHunter;
+                f = nonHunterFont;
             }
 
-            var f2 = selectedFont2;
+            var f2 = row2Font;
             if (selected)
                 gr.FillRectangle(brBackground, drawRect);
                     
@@ -170,7 +170,7 @@ namespace Pelvedor.Melvolio
                 BackgroundBitmap.DrawScale(gr, listBox, "whitesquare.gif", drawRect.Left + AppInfo.DeviceInfo.Scale(listBox.Column1), drawRect.Top + AppInfo.DeviceInfo.Scale(listBox.Row1 + 5));
 
 
-            gr.DrawString(Row1, f, br, (float)AppInfo.DeviceInfo.Scale(drawRect.Left + listBox.Column2), (float)(drawRect.Top + AppInfo.DeviceInfo.Scale(listBox.Row1)));
+            gr.DrawString(Row1, f, br, AppInfo.DeviceInfo.Scale(drawRect.Left + listBox.Column2), drawRect.Top + AppInfo.DeviceInfo.Scale(listBox.Row1));
             int x = drawRect.Right - AppInfo.DeviceInfo.Scale(14);
             if (Icon != null)
             {
@@ -182,7 +182,7 @@ namespace Pelvedor.Melvolio
             }
             if (Height > listBox.Row2 + 10)
             {
-                gr.DrawString(Row2, f2, br, (float)(drawRect.Left + AppInfo.DeviceInfo.Scale(listBox.Column1)), (float)(drawRect.Top + AppInfo.DeviceInfo.Scale(listBox.Row2)));
+                gr.DrawString(Row2, f2, br, drawRect.Left + AppInfo.DeviceInfo.Scale(listBox.Column1), drawRect.Top + AppInfo.DeviceInfo.Scale(listBox.Row2));
             }
             if (_device.Profile != null && _device.Profile.MessagesWaiting)
             {
@@ -199,7 +199,7 @@ namespace Pelvedor.Melvolio
                     // margin when there is no icon. Its top-left pixel colour is treated as
                     // transparent.
                     x -= AppInfo.DeviceInfo.Scale(b.Width + 4);
-                    gr.DrawImage((Image)b,
+                    gr.DrawImage(b,
                             new Rectangle(x, drawRect.Top + 4, b.Width, b.Height),
                             0, 0, b.Width, b.Height, GraphicsUnit.Pixel, imageAttributes);
                     imageAttributes.Dispose();
@@ -209,7 +209,7 @@ namespace Pelvedor.Melvolio
 
 
         }
-        private void Changed()
+        private void Device_Changed()
         {
             OnChanged();
         }

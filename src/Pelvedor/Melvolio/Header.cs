@@ -18,7 +18,7 @@ namespace Pelvedor.Melvolio
         private const int kPaddingy = 10;
         private static readonly Font s_largeFont = Program.NormalBoldFont;
         private static readonly Font s_smallFont = Program.SmallNormalFont;
-        private static readonly Brush s_brushTransparentFill = new SolidBrush(Color.Black);
+        private static readonly Brush s_brushBlack = new SolidBrush(Color.Black);
         private Brush m_brushTextLarge;
         private Brush m_brushTextSmall;
         private int m_hoosPerHour;
@@ -28,14 +28,14 @@ namespace Pelvedor.Melvolio
         private Bitmap m_buffer;
         private bool m_animateIcon;
         private readonly System.Threading.Timer m_timer;
-        private int m_animationStep = 1;
+        private int m_scanningStep = 1;
         private Size m_sizeScanningHoo = new Size(0, 0);
         private Point m_pointScanningHoo = new Point(12, 0);
-        private int m_counter1;
+        private int m_scanningFrame;
         private bool m_scanning;
-        private int m_counter2;
+        private int m_commsFrame;
         private bool m_commsing;
-        private int m_animationStep2 = 1;
+        private int m_commsStep = 1;
         private Size m_sizeComms = new Size(0, 0);
         private Point m_pointComms = new Point(19, 22);
         private Font m_largeFont = s_largeFont;
@@ -380,8 +380,8 @@ namespace Pelvedor.Melvolio
 
             try
             {
-                int x = DeviceInfo.ScaleDPI(1);
-                int xIcon = x;
+                int margin = DeviceInfo.ScaleDPI(1);
+                int xIcon = margin;
 
                 try
                 {
@@ -395,15 +395,15 @@ namespace Pelvedor.Melvolio
                     Bitmap bitmap = BackgroundBitmap.GetBitmap2("base_hoo_withspeech.gif");
                     if (bitmap != null)
                     {
-                        ImageAttributes imgAttrib1 = new ImageAttributes();
-                        Color color1;
+                        ImageAttributes imageAttributes = new ImageAttributes();
+                        Color transparentColor;
 
                         // The top-left pixel is used as the transparent colour key.
-                        color1 = bitmap.GetPixel(0, 0);
-                        imgAttrib1.SetColorKey(color1, color1);
-                        g.DrawImage(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, imgAttrib1);
+                        transparentColor = bitmap.GetPixel(0, 0);
+                        imageAttributes.SetColorKey(transparentColor, transparentColor);
+                        g.DrawImage(bitmap, new Rectangle(0, 0, bitmap.Width, bitmap.Height), 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, imageAttributes);
 
-                        // The bubble overlaps the hoo by 2 px. For example, x 1 and hoo width 50
+                        // The bubble overlaps the hoo by 2 px. For example, margin 1 and hoo width 50
                         // give xIcon 49.
                         xIcon += bitmap.Width - 2;
                     }
@@ -411,15 +411,15 @@ namespace Pelvedor.Melvolio
                     //
                     // Draw the game bubble
                     // 
-                    bitmap = BackgroundBitmap.GetBubble(ClientSize.Width - xIcon - x, ClientSize.Height - 2);
+                    bitmap = BackgroundBitmap.GetBubble(ClientSize.Width - xIcon - margin, ClientSize.Height - 2);
                     if (bitmap != null)
                     {
-                        Rectangle bitmapRect = new Rectangle(xIcon, x, bitmap.Width, bitmap.Height);
-                        ImageAttributes imgAttrib1 = new ImageAttributes();
-                        Color color1;
-                        color1 = bitmap.GetPixel(0, 0);
-                        imgAttrib1.SetColorKey(color1, color1);
-                        g.DrawImage(bitmap, bitmapRect, 0, 0, bitmapRect.Width, bitmapRect.Height, GraphicsUnit.Pixel, imgAttrib1);
+                        Rectangle bitmapRect = new Rectangle(xIcon, margin, bitmap.Width, bitmap.Height);
+                        ImageAttributes imageAttributes = new ImageAttributes();
+                        Color transparentColor;
+                        transparentColor = bitmap.GetPixel(0, 0);
+                        imageAttributes.SetColorKey(transparentColor, transparentColor);
+                        g.DrawImage(bitmap, bitmapRect, 0, 0, bitmapRect.Width, bitmapRect.Height, GraphicsUnit.Pixel, imageAttributes);
 
                         // The text starts 12 DPI-scaled pixels inside the bubble.
                         xIcon = bitmapRect.Left + DeviceInfo.ScaleDPI(12);
@@ -427,7 +427,7 @@ namespace Pelvedor.Melvolio
                 }
                 catch (Exception ex)
                 {
-                    g.DrawString(ex.ToString(), this.Font, s_brushTransparentFill, ClientRectangle);
+                    g.DrawString(ex.ToString(), this.Font, s_brushBlack, ClientRectangle);
                 }
 
                 //
@@ -446,25 +446,25 @@ namespace Pelvedor.Melvolio
 
                         // Frame width is the strip width divided by 10. A 300 px strip gives 30 px
                         // frames, and frame 3 starts at x 90.
-                        Rectangle assetRect = new Rectangle(m_counter1 * (bitmap.Width / numSteps), 0, bitmap.Width / numSteps, bitmap.Height);
+                        Rectangle assetRect = new Rectangle(m_scanningFrame * (bitmap.Width / numSteps), 0, bitmap.Width / numSteps, bitmap.Height);
 
                         // Ping-pong order: 0,1,…,9,8,…,0,1. The counter moves on every paint,
                         // whatever triggered the repaint.
-                        if (m_counter1 >= (numSteps - 1))
+                        if (m_scanningFrame >= (numSteps - 1))
                         {
-                            m_animationStep = -1;
+                            m_scanningStep = -1;
                         }
-                        if (m_counter1 <= 0)
+                        if (m_scanningFrame <= 0)
                         {
-                            m_animationStep = +1;
+                            m_scanningStep = +1;
                         }
-                        m_counter1 += m_animationStep;
+                        m_scanningFrame += m_scanningStep;
 
 
-                        ImageAttributes imgAttrib1 = new ImageAttributes();
-                        Color color1 = bitmap.GetPixel(0, 0);
-                        imgAttrib1.SetColorKey(color1, color1);
-                        g.DrawImage(bitmap, new Rectangle(m_pointScanningHoo.X, m_pointScanningHoo.Y, assetRect.Width, assetRect.Height), assetRect.Left, assetRect.Top, assetRect.Width, assetRect.Height, GraphicsUnit.Pixel, imgAttrib1);
+                        ImageAttributes imageAttributes = new ImageAttributes();
+                        Color transparentColor = bitmap.GetPixel(0, 0);
+                        imageAttributes.SetColorKey(transparentColor, transparentColor);
+                        g.DrawImage(bitmap, new Rectangle(m_pointScanningHoo.X, m_pointScanningHoo.Y, assetRect.Width, assetRect.Height), assetRect.Left, assetRect.Top, assetRect.Width, assetRect.Height, GraphicsUnit.Pixel, imageAttributes);
                     }
                 }
 
@@ -479,18 +479,18 @@ namespace Pelvedor.Melvolio
                         int numSteps = 10;
                         m_sizeComms = bitmap.Size;
 
-                        Rectangle assetRect = new Rectangle(m_counter2 * (bitmap.Width / numSteps), 0, bitmap.Width / numSteps, bitmap.Height);
+                        Rectangle assetRect = new Rectangle(m_commsFrame * (bitmap.Width / numSteps), 0, bitmap.Width / numSteps, bitmap.Height);
 
-                        if (m_counter2 >= (numSteps - 1))
+                        if (m_commsFrame >= (numSteps - 1))
                         {
-                            m_animationStep2 = -1;
+                            m_commsStep = -1;
                         }
-                        if (m_counter2 <= 0)
+                        if (m_commsFrame <= 0)
                         {
-                            m_animationStep2 = +1;
+                            m_commsStep = +1;
                         }
 
-                        m_counter2 += m_animationStep2;
+                        m_commsFrame += m_commsStep;
 
                         g.DrawImage(bitmap, m_pointComms.X, m_pointComms.Y, assetRect, GraphicsUnit.Pixel);
                     }
@@ -505,14 +505,14 @@ namespace Pelvedor.Melvolio
                     if (bitmap != null)
                     {
                         Rectangle bitmapRect;
-                        Color color1 = bitmap.GetPixel(0, 0);
-                        ImageAttributes imgAttrib1 = new ImageAttributes();
-                        imgAttrib1.SetColorKey(color1, color1);
+                        Color transparentColor = bitmap.GetPixel(0, 0);
+                        ImageAttributes imageAttributes = new ImageAttributes();
+                        imageAttributes.SetColorKey(transparentColor, transparentColor);
 
                         bitmapRect = DeviceInfo.ScaleDPI(new Rectangle(0, 0, bitmap.Width, bitmap.Height));
                         bitmapRect.Offset(ClientRectangle.Right - bitmapRect.Width - 12, 8);
                         
-                        g.DrawImage(bitmap, bitmapRect, 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, imgAttrib1);
+                        g.DrawImage(bitmap, bitmapRect, 0, 0, bitmap.Width, bitmap.Height, GraphicsUnit.Pixel, imageAttributes);
                         // iRight reserves the icon's width on the right so the text does not run
                         // under it.
                         iRight = ClientSize.Width - bitmapRect.Left;
@@ -527,14 +527,14 @@ namespace Pelvedor.Melvolio
 
                 if (m_brushTextSmall == null)
                 {
-                    m_brushTextSmall = s_brushTransparentFill;
+                    m_brushTextSmall = s_brushBlack;
                 }
                 //
                 // Draw the text
                 //
                 Rectangle rect = ClientRectangle;
                 // The text box sits between the bubble inset and the message icon.
-                rect = new Rectangle(rect.Left + xIcon, rect.Top + 3, rect.Width - x - xIcon - iRight, rect.Height);
+                rect = new Rectangle(rect.Left + xIcon, rect.Top + 3, rect.Width - margin - xIcon - iRight, rect.Height);
                 if (LargeFont != null)
                 {
                     DeviceInfo.DrawString(g, Text, LargeFont, m_brushTextLarge, rect);
@@ -566,9 +566,9 @@ namespace Pelvedor.Melvolio
                     {
                         rect = new Rectangle(xIcon2, yIcon2 + 1, rect.Width - 62, rect.Height);
                         // NumHoos 3 and Program.HooCount 120 give "3 [120]".
-                        string str1 = string.Format("{0} [{1}]", NumHoos, Program.HooCount);
-                        g.DrawString(str1, SmallFont, m_brushTextSmall, rect);
-                        xIcon2 += (int)g.MeasureString(str1, SmallFont).Width + 10;
+                        string countText = string.Format("{0} [{1}]", NumHoos, Program.HooCount);
+                        g.DrawString(countText, SmallFont, m_brushTextSmall, rect);
+                        xIcon2 += (int)g.MeasureString(countText, SmallFont).Width + 10;
                     }
 
                     xIcon2 += BackgroundBitmap.Draw(g, this, "clock.gif", xIcon2, yIcon2 + DeviceInfo.ScaleDPI(2)) + 4;
@@ -581,10 +581,10 @@ namespace Pelvedor.Melvolio
 
                         // Once the end time has passed, TimeRemaining is negative. An empty string
                         // draws nothing.
-                        string str1 = Program.ShortTimeSpanString(BluetoothScan.TimeRemaining);
-                        if (!string.IsNullOrEmpty(str1))
+                        string timeText = Program.ShortTimeSpanString(BluetoothScan.TimeRemaining);
+                        if (!string.IsNullOrEmpty(timeText))
                         {
-                            g.DrawString(str1, SmallFont, m_brushTextSmall, rect);
+                            g.DrawString(timeText, SmallFont, m_brushTextSmall, rect);
                         }
                     }
                 }
@@ -593,7 +593,7 @@ namespace Pelvedor.Melvolio
             {
                 if (g != null)
                 {
-                    ((IDisposable)g).Dispose();
+                    g.Dispose();
                 }
             }
 

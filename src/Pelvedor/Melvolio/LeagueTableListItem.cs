@@ -105,8 +105,8 @@ namespace Pelvedor.Melvolio
 				br = listBox.UnSelectedFontBrush;
 			}
 
-            gr.DrawString(string.Format("{0}.", Position), listBox.NameFont, br, (int)DeviceInfo.Scale(drawRect.Left + listBox.Column1), (int)(drawRect.Top + DeviceInfo.Scale(listBox.Row1)));
-            gr.DrawString(this.Device.Name, listBox.NameFont, br, (int)DeviceInfo.Scale(drawRect.Left + listBox.Column2), (int)(drawRect.Top + DeviceInfo.Scale(listBox.Row1)));
+            gr.DrawString(string.Format("{0}.", Position), listBox.NameFont, br, DeviceInfo.Scale(drawRect.Left + listBox.Column1), drawRect.Top + DeviceInfo.Scale(listBox.Row1));
+            gr.DrawString(this.Device.Name, listBox.NameFont, br, DeviceInfo.Scale(drawRect.Left + listBox.Column2), drawRect.Top + DeviceInfo.Scale(listBox.Row1));
 			// Right edge of the value text, 4 pixels in from the row's edge.
 			int x = drawRect.Right - 4;
 
@@ -115,7 +115,7 @@ namespace Pelvedor.Melvolio
             string valueString = Value.ToString("n0");
 		    SizeF size = gr.MeasureString(valueString, listBox.NameFont);
 
-		    gr.DrawString(valueString, listBox.NameFont, br, x- (int)size.Width, (int)(drawRect.Top + DeviceInfo.Scale(listBox.Row1)));
+		    gr.DrawString(valueString, listBox.NameFont, br, x- (int)size.Width, drawRect.Top + DeviceInfo.Scale(listBox.Row1));
 		}
 	}
 }

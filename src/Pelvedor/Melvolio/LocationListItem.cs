@@ -11,12 +11,12 @@ namespace Pelvedor.Melvolio
         DateTime _when;
 
 
-        bool _display;
+        bool _displayTime;
         public LocationListItem(string location, DateTime when, bool displayTime)
         {
             _location = location;
             _when = when;
-            _display = displayTime;
+            _displayTime = displayTime;
         }
 
         public string Location
@@ -41,7 +41,7 @@ namespace Pelvedor.Melvolio
             {
                 // Returning an empty string makes Paint skip the second line. The time uses the
                 // current culture's format.
-                if (_display)
+                if (_displayTime)
                     return _when.ToString();
                 return "";
             }
