@@ -12,7 +12,7 @@ namespace Pelvedor.Melvolio
     /// </summary>
     static public class BluetoothScan
     {
-        private const int kMaxScanTimeSeconds = 60;
+        private const int kMaxBackOffSeconds = 60;
         private const byte kMaxScanInquiryLength = 5;
         private const byte kMaxScanInquiryResponses = 10; 
 
@@ -263,9 +263,9 @@ namespace Pelvedor.Melvolio
                 if (scanFailCount > 0 && DateTime.Now <= m_timeEndScan && ((int)SystemState.PowerBatteryState & (int)BatteryState.Charging) == 0)
                 {
                     int time = scanFailCount;
-                    if (time > kMaxScanTimeSeconds)
+                    if (time > kMaxBackOffSeconds)
                     {
-                        time = kMaxScanTimeSeconds;
+                        time = kMaxBackOffSeconds;
                     }
 
                     for (int i = 0; i < time && Settings.LastUserInteractionSeconds > 30; ++i)

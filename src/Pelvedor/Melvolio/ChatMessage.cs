@@ -170,8 +170,8 @@ namespace Pelvedor.Melvolio
 		{
 
 		    // "r" (IsRead) is written only when the writer keeps the XML declaration.
-		    bool useIndent = !wtr.Settings.OmitXmlDeclaration;
-            if(useIndent)
+		    bool keepsDeclaration = !wtr.Settings.OmitXmlDeclaration;
+            if(keepsDeclaration)
                 wtr.WriteAttributeString("r", IsRead ? "1" : "0");
 			wtr.WriteAttributeString("h", this.DeviceAddress);
 			wtr.WriteAttributeString("f", this.FromAddress);

@@ -71,7 +71,7 @@ namespace Pelvedor.Melvolio
 
         public static void Save()
         {
-            XmlWriter xr = null;
+            XmlWriter xw = null;
             try
             {
                 // Skips the write when the list was never loaded, so a file that was not read is
@@ -83,24 +83,24 @@ namespace Pelvedor.Melvolio
                     xs.OmitXmlDeclaration = false;
                     xs.Encoding = Encoding.UTF8;
                     // Overwrites the whole file with the current list.
-                    xr = XmlWriter.Create(fileName, xs);
-                    if (xr != null)
+                    xw = XmlWriter.Create(fileName, xs);
+                    if (xw != null)
                     {
-                        xr.WriteStartElement("locations");
+                        xw.WriteStartElement("locations");
 
                         foreach (LocationListItem l in locations)
                         {
                             // The element and its location attribute are both named "l", matching
                             // what LoadLocations looks for.
-                            xr.WriteStartElement("l");
-                            xr.WriteAttributeString("l", l.Location);
+                            xw.WriteStartElement("l");
+                            xw.WriteAttributeString("l", l.Location);
                             // Must match the format LoadLocations parses. Fractions of a second
                             // are dropped on each round trip.
-                            xr.WriteAttributeString("d", l.When.ToString("yyyy-MM-ddTHH:mm:ss"));
-                            xr.WriteEndElement();
+                            xw.WriteAttributeString("d", l.When.ToString("yyyy-MM-ddTHH:mm:ss"));
+                            xw.WriteEndElement();
                         }
 
-                        xr.WriteEndElement();
+                        xw.WriteEndElement();
                     }
                 }
             }
@@ -110,9 +110,9 @@ namespace Pelvedor.Melvolio
             }
             finally
             {
-                if (xr != null)
+                if (xw != null)
                 {
-                    xr.Close();
+                    xw.Close();
                 }
             }
         }

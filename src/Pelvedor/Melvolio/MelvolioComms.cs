@@ -16,7 +16,7 @@ namespace Pelvedor.Melvolio
         private const string APPID = "YOUR_APP_ID";
         private const string SECRET = "YOUR_APP_SECRET";
         private const int NUM_RETRIES = 3;
-        private const int TIMEOUT = 15000;
+        private const int MAX_FILE_SIZE = 15000;
 
         #region events
         public delegate void CommsHandler();
@@ -37,9 +37,9 @@ namespace Pelvedor.Melvolio
         #endregion
 
         #region static methods
-        internal static string SignPayload(string _s)
+        internal static string SignPayload(string payload)
         {
-            return Convert.ToBase64String(System.Security.Cryptography.SHA1.Create().ComputeHash(System.Text.Encoding.ASCII.GetBytes(_s + SECRET)));
+            return Convert.ToBase64String(System.Security.Cryptography.SHA1.Create().ComputeHash(System.Text.Encoding.ASCII.GetBytes(payload + SECRET)));
         }
         #endregion
         #region constructor
@@ -119,7 +119,7 @@ namespace Pelvedor.Melvolio
                                 {
                                     //check filesize
                                     FileInfo fi = new FileInfo(CurrentOutputFilename);
-                                    if (fi.Length > TIMEOUT)
+                                    if (fi.Length > MAX_FILE_SIZE)
                                         _OutputFileName = null;
                                 }
                                 Trace.Write("writing {1} messages to {0}", CurrentOutputFilename, lst.Count);

@@ -235,11 +235,11 @@ namespace Pelvedor.Melvolio
 						}
 					}
 
-					Device dev2 = Program.Devices.AddOrMerge(new Device(msg.FromAddress));
+					Device fromDevice = Program.Devices.AddOrMerge(new Device(msg.FromAddress));
 
-					if (dev2 != null)
+					if (fromDevice != null)
 					{
-						Conversation conversation = ConversationList.GetConversation(dev2);
+						Conversation conversation = ConversationList.GetConversation(fromDevice);
 						if (conversation != null)
 						{
 							// The conversation is saved and NewMessage raised only when AddItem

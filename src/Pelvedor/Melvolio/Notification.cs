@@ -33,13 +33,12 @@ namespace Pelvedor.Melvolio
         /// </summary>
         private void ShowOnSytemTray(IntPtr hwnd, Icon icon)
         {
-            var h = icon.Handle;
             // Add and delete must pass the same window and ID, or the delete matches no icon.
             uint id = 5000;
             NOTIFYICONDATA notifyData = new NOTIFYICONDATA()
             {
                 Size = 152,
-                HIcon = h,
+                HIcon = icon.Handle,
                 HWnd = hwnd,
                 Flags = NIF_ICON | NIF_MESSAGE,
                 ID = id
