@@ -281,43 +281,43 @@ namespace LeagueTable
                     {
                         if (xmlReader.Name == "pos" && xmlReader.NodeType == XmlNodeType.Element)
                         {
-                            int num = 0;
+                            int position = 0;
                             // A missing "i" leaves the position at 0. A malformed "i" or "v"
                             // throws, which ends parsing but keeps the entries already added.
                             if (xmlReader["i"] != null)
                             {
-                                num = int.Parse(xmlReader["i"]);
+                                position = int.Parse(xmlReader["i"]);
                             }
-                            string text = xmlReader["n"];
-                            string text2 = xmlReader["e"];
-                            string text3 = xmlReader["p"];
-                            long num2 = (long)0;
+                            string name = xmlReader["n"];
+                            string address = xmlReader["e"];
+                            string photoPath = xmlReader["p"];
+                            long total = 0;
                             if (xmlReader["v"] != null)
                             {
-                                num2 = long.Parse(xmlReader["v"]);
+                                total = long.Parse(xmlReader["v"]);
                             }
                             // The user's own total is recorded even when the entry has no position
                             // and is not listed.
-                            if (text2 == Program.BluetoothAddress)
+                            if (address == Program.BluetoothAddress)
                             {
-                                this.MyTotal = num2;
+                                this.MyTotal = total;
                             }
                             // Only entries with a non-zero position are added to the list.
-                            if (num != 0)
+                            if (position != 0)
                             {
-                                Device device = Program.Devices.AddOrMerge(new Device(text2, text));
+                                Device device = Program.Devices.AddOrMerge(new Device(address, name));
                                 // An existing Profile is updated in place so anything already
                                 // holding it sees the new name and photo.
                                 if (device.Profile == null)
                                 {
-                                    device.Profile = new Profile(text2, text, text3);
+                                    device.Profile = new Profile(address, name, photoPath);
                                 }
                                 else
                                 {
-                                    device.Profile.Name = text;
-                                    device.Profile.PhotoPath = text3;
+                                    device.Profile.Name = name;
+                                    device.Profile.PhotoPath = photoPath;
                                 }
-                                this.AddItem(new LeagueTableListItem(num, num2, device));
+                                this.AddItem(new LeagueTableListItem(position, total, device));
                             }
                         }
                     }

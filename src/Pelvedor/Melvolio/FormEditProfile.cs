@@ -237,12 +237,12 @@ namespace Pelvedor.Melvolio
 		{
 			base.OnLoad(e);
 		    // The soft input panel is only created on PocketPC. Elsewhere inputPanel stays null
-		    // and ControlBox_EnabledChanged changes nothing.
+		    // and inputPanel_EnabledChanged changes nothing.
 		    if (DeviceInfo.Platform == "PocketPC")
 		    {
                 inputPanel = new InputPanel();
                 ((InputPanel) inputPanel).EnabledChanged +=
-                    new EventHandler(ControlBox_EnabledChanged);
+                    new EventHandler(inputPanel_EnabledChanged);
             }
 			this.txtName.Text = this.profile.Name;
 			// An age of 0 shows as an empty box, and an empty box parses back to 0 on save.
@@ -272,7 +272,7 @@ namespace Pelvedor.Melvolio
         /// Sizes the bottom-docked spacer to the input panel's height. The filled panelMain then
         /// shrinks, so the fields stay above the keyboard.
         /// </summary>
-        void ControlBox_EnabledChanged(object sender, EventArgs e)
+        void inputPanel_EnabledChanged(object sender, EventArgs e)
         {
             this.SuspendLayout();
             InputPanel ip = inputPanel as InputPanel;
@@ -307,11 +307,11 @@ namespace Pelvedor.Melvolio
 		/// <summary>
 		/// Closing with any result other than OK leaves the profile untouched.
 		/// </summary>
-		private void FormEditProfile_Closing(object sender, CancelEventArgs f)
+		private void FormEditProfile_Closing(object sender, CancelEventArgs e)
 		{
 			if (inputPanel != null)
 			{
-				((InputPanel) inputPanel).EnabledChanged -= new EventHandler(ControlBox_EnabledChanged);
+				((InputPanel) inputPanel).EnabledChanged -= new EventHandler(inputPanel_EnabledChanged);
 				((InputPanel) inputPanel).Dispose();
 			}
 			if (DialogResult == DialogResult.OK)

@@ -29,7 +29,7 @@ namespace Pelvedor.Melvolio
         private LeagueTable.PlainTextBox txtLocation;
         private ComboBox cmbScan;
         private Panel panelSip;
-        private bool isCustomPlatform;
+        private bool useAutoComplete;
         private bool startCalled;
         private object inputPanel;
         private Header header;
@@ -54,15 +54,14 @@ namespace Pelvedor.Melvolio
             this.cmbScan.Items.Add(new ScanComboItem("Scan Once", new TimeSpan(0, 0, 1)));
             this.cmbScan.Items.Add(new ScanComboItem("Scan for 5 mins", new TimeSpan(0, 5, 0)));
             this.cmbScan.Items.Add(new ScanComboItem("Scan for 10 mins", new TimeSpan(0, 10, 0)));
-            // 0x14 is 20 minutes.
-            this.cmbScan.Items.Add(new ScanComboItem("Scan for 20 mins", new TimeSpan(0, 0x14, 0)));
+            this.cmbScan.Items.Add(new ScanComboItem("Scan for 20 mins", new TimeSpan(0, 20, 0)));
             this.cmbScan.Items.Add(new ScanComboItem("Scan for 30 mins", new TimeSpan(0, 30, 0)));
             this.cmbScan.Items.Add(new ScanComboItem("Scan for an hour", new TimeSpan(1, 0, 0)));
             this.cmbScan.Items.Add(new ScanComboItem("Scan for 2 hours", new TimeSpan(2, 0, 0)));
             this.cmbScan.Items.Add(new ScanComboItem("Scan for 4 hours", new TimeSpan(4, 0, 0)));
             this.cmbScan.Items.Add(new ScanComboItem("Scan for 8 hours", new TimeSpan(8, 0, 0)));
             // "Forever" is a finite span of 1000 days and 8 hours.
-            this.cmbScan.Items.Add(new ScanComboItem("Scan forever", new TimeSpan(0x3e8, 8, 0, 0, 0)));
+            this.cmbScan.Items.Add(new ScanComboItem("Scan forever", new TimeSpan(1000, 8, 0, 0, 0)));
             
             try
             {
@@ -71,8 +70,7 @@ namespace Pelvedor.Melvolio
                 // Settings.ScanDuration.
                 foreach (ScanComboItem comboItem in this.cmbScan.Items)
                 {
-                    TimeSpan duration = comboItem.Duration;
-                    if (duration.TotalMinutes == Settings.ScanDuration.TotalMinutes)
+                    if (comboItem.Duration.TotalMinutes == Settings.ScanDuration.TotalMinutes)
                     {
                         this.cmbScan.SelectedItem = comboItem;
                         break;
@@ -84,8 +82,8 @@ namespace Pelvedor.Melvolio
             }
             this.SuspendLayout();
 
-            this.isCustomPlatform = LeagueTable.DeviceInfo.Platform != "SmartPhone";
-            if(!this.isCustomPlatform)
+            this.useAutoComplete = LeagueTable.DeviceInfo.Platform != "SmartPhone";
+            if(!this.useAutoComplete)
             {
                 this.autoCompleteTextBox1.Visible = false;
 
@@ -157,12 +155,12 @@ namespace Pelvedor.Melvolio
         /// </summary>
         private void RegenerateLocationList()
         {
-            if (this.isCustomPlatform)
+            if (this.useAutoComplete)
             {
                 List<string> items = new List<string>();
-                foreach (LocationListItem i in LocationList.Locations)
+                foreach (LocationListItem item in LocationList.Locations)
                 {
-                    items.Add(i.Location);
+                    items.Add(item.Location);
                 }
                 this.autoCompleteTextBox1.SetItems(items.ToArray());
                 return;
@@ -194,7 +192,7 @@ namespace Pelvedor.Melvolio
             // FormScan_Closing then calls Start to apply the new location and length.
             if (!BluetoothScan.IsScanning)
             {
-                if (!this.isCustomPlatform)
+                if (!this.useAutoComplete)
                 {
                     this.txtLocation.Focus();
                     this.txtLocation.Text = this.txtLocation.Text.Trim();
@@ -302,9 +300,9 @@ namespace Pelvedor.Melvolio
             lookup = this.txtLocation.Text;
             for (int i = 0; i < this.lstLocations.Items.Count; i++)
             {
-                LocationListItem Item = (LocationListItem)this.lstLocations.Items[i];
+                LocationListItem item = (LocationListItem)this.lstLocations.Items[i];
 
-                if (Item.Location.ToUpper().StartsWith(lookup.ToUpper()))
+                if (item.Location.ToUpper().StartsWith(lookup.ToUpper()))
                 {
                     this.lstLocations.SelectedIndex = i;
                     this.lstLocations.EnsureSelectionVisible();
@@ -325,7 +323,7 @@ namespace Pelvedor.Melvolio
         {
             // Location is always stored trimmed. Duration changes only when a combo item is
             // selected.
-            if (this.isCustomPlatform)
+            if (this.useAutoComplete)
             {
                 Settings.Location = this.autoCompleteTextBox1.Item().Trim();
             }
@@ -344,11 +342,11 @@ namespace Pelvedor.Melvolio
             // entries. The loop does not stop at the first match, so every exact duplicate gets
             // the new time.
             bool matched = false;
-            foreach (LocationListItem q in LocationList.Locations)
+            foreach (LocationListItem locationItem in LocationList.Locations)
             {
-                if (q.Location == Settings.Location)
+                if (locationItem.Location == Settings.Location)
                 {
-                    q.When = DateTime.Now;
+                    locationItem.When = DateTime.Now;
                     matched = true;
                 }
             }

@@ -33,8 +33,7 @@ namespace Pelvedor.Melvolio
 
         protected override void OnPaint(PaintEventArgs e)
         {
-            Size size = this.ClientSize;
-            Bitmap bmp = BackgroundBitmap.HooSplashBackground(size.Width, this.ClientSize.Height, this);
+            Bitmap bmp = BackgroundBitmap.HooSplashBackground(this.ClientSize.Width, this.ClientSize.Height, this);
             // Falls back to the plain background colour when no splash bitmap is available.
             if (bmp != null)
                 e.Graphics.DrawImage(bmp, 0, 0);
