@@ -354,38 +354,38 @@ namespace BluetoothInterop
                 {
                     switch (Major)
                     {
-                        case 0:
+                        case MajorMisc:
                             return "Misc";
-                        case 1:
+                        case MajorComputer:
                             switch (Minor)
                             {
                                 case 0: return "Computer";
-                                case 1: return "Desktop";
-                                case 2: return "Server";
-                                case 3: return "Laptop";
-                                case 4: return "PDA";
-                                case 5: return "Palm PC";
-                                case 6: return "Watch PC";
+                                case MinorDesktop: return "Desktop";
+                                case MinorServer: return "Server";
+                                case MinorLaptop: return "Laptop";
+                                case MinorPalmPda: return "PDA";
+                                case MinorPalmPc: return "Palm PC";
+                                case MinorWatchPc: return "Watch PC";
                                 default: return "Computer";
                             }
-                        case 2:
+                        case MajorPhone:
                             switch (Minor)
                             {
                                 case 0: return "Phone";
-                                case 1: return "Cell phone";
-                                case 2: return "Cordless phone";
-                                case 3: return "Smartphone";
-                                case 4: return "Modem";
-                                case 5: return "ISDN";
+                                case MinorCellPhone: return "Cell phone";
+                                case MinorCordlessPhone: return "Cordless phone";
+                                case MinorSmartphone: return "Smartphone";
+                                case MinorModem: return "Modem";
+                                case MinorIsdn: return "ISDN";
                                 default: return "Phone";
                             }
-                        case 3:
+                        case MajorLanAccessPoint:
                             return "LAN A/P";
-                        case 4:
+                        case MajorAudioVideo:
                             return "A/V";
-                        case 5:
+                        case MajorPeripheral:
                             return "Peripheral";
-                        case 6:
+                        case MajorImaging:
                             return "Imaging";
                         default:
                             return "Unknown";
@@ -467,19 +467,19 @@ namespace BluetoothInterop
                 throw new System.Exception("Bluetooth start-up problem" + e.Message);
             }
 
-            byte[] LocalAddress = new byte[8];
-            if (ReadLocalAddress(LocalAddress) != 0)
+            byte[] localAddressBytes = new byte[8];
+            if (ReadLocalAddress(localAddressBytes) != 0)
             {
                 throw new System.Exception("Bluetooth start-up problem: could not read the local address");
             }
             // Bytes 5 down to 0 become twelve hex digits without separators, e.g. 56 34 12 EF CD
             // AB gives "ABCDEF123456". This differs from BtDeviceInfo.Address, which uses colons.
-            localAddress = LocalAddress[5].ToString("X").PadLeft(2, '0') +
-                LocalAddress[4].ToString("X").PadLeft(2, '0') +
-                LocalAddress[3].ToString("X").PadLeft(2, '0') +
-                LocalAddress[2].ToString("X").PadLeft(2, '0') +
-                LocalAddress[1].ToString("X").PadLeft(2, '0') +
-                LocalAddress[0].ToString("X").PadLeft(2, '0');
+            localAddress = localAddressBytes[5].ToString("X").PadLeft(2, '0') +
+                localAddressBytes[4].ToString("X").PadLeft(2, '0') +
+                localAddressBytes[3].ToString("X").PadLeft(2, '0') +
+                localAddressBytes[2].ToString("X").PadLeft(2, '0') +
+                localAddressBytes[1].ToString("X").PadLeft(2, '0') +
+                localAddressBytes[0].ToString("X").PadLeft(2, '0');
 
          }
 
@@ -493,12 +493,12 @@ namespace BluetoothInterop
         /// </summary>
         public static void StartInquiry(byte timeOut, byte numResponses)
         {
-            BlobHeader querySet = new BlobHeader();
+            BlobHeader blobHeader = new BlobHeader();
             InquiryRequest queryDevice = new InquiryRequest();
             queryDevice.length = timeOut;
             queryDevice.num_responses = numResponses;
 
-            IntPtr querySetPointer = LocalAlloc(0, (UInt32)Marshal.SizeOf(querySet));
+            IntPtr blobHeaderPointer = LocalAlloc(0, (UInt32)Marshal.SizeOf(blobHeader));
             IntPtr queryDevicePointer = LocalAlloc(0, (UInt32)Marshal.SizeOf(queryDevice));
 
             try
@@ -506,14 +506,14 @@ namespace BluetoothInterop
                 QuerySet wsaQuerySet = new QuerySet();
                 wsaQuerySet.dwNameSpace = NS_BTH;
                 // Attach the inquiry request as the blob of the query set
-                querySet.cbSize = (uint)Marshal.SizeOf(queryDevice);
+                blobHeader.cbSize = (uint)Marshal.SizeOf(queryDevice);
                 // The blob pointer must be set before StructureToPtr, since the copy is taken at
                 // that moment.
-                querySet.pBlobData = queryDevicePointer;
+                blobHeader.pBlobData = queryDevicePointer;
                 // fDeleteOld is false because the LocalAlloc memory holds no earlier structure.
-                Marshal.StructureToPtr(querySet, querySetPointer, false);
+                Marshal.StructureToPtr(blobHeader, blobHeaderPointer, false);
                 Marshal.StructureToPtr(queryDevice, queryDevicePointer, false);
-                wsaQuerySet.lpBlob = querySetPointer;
+                wsaQuerySet.lpBlob = blobHeaderPointer;
                 // Start devices search
                 int retval = WSALookupServiceBegin(wsaQuerySet, QuerySet.LUP_CONTAINERS, ref hWSALookupSvc);
                 if (retval != 0)
@@ -524,7 +524,7 @@ namespace BluetoothInterop
             }
             finally
             {
-                LocalFree(querySetPointer);
+                LocalFree(blobHeaderPointer);
                 // LocalFree returns null on success, so a non-null result is reported as a
                 // Win32Exception.
                 if (LocalFree(queryDevicePointer) != IntPtr.Zero)
@@ -544,29 +544,29 @@ namespace BluetoothInterop
         /// Returns one device per call. Null means either the end of the scan or a failure, because
         /// the catch below turns every exception into null.
         /// </summary>
-        public static unsafe BluetoothDevice NextDevice(bool witResolve)
+        public static unsafe BluetoothDevice NextDevice(bool withResolve)
         {
             const uint length = 5000;
             byte[] buffer = new byte[length];
             // Carries the buffer length in, not an address; the call may update it.
-            IntPtr unmanagedPointer = new IntPtr(length);
+            IntPtr bufferLength = new IntPtr(length);
 
             try
             {
                 string deviceName = "";
                 string deviceAddress = "";
                 string descr = "";
-                int cd = 0;
+                int classOfDevice = 0;
 
                 // The buffer is pinned for the whole read, because the pointers in the returned
                 // QuerySet point into it.
-                fixed (byte* pipi = buffer)
+                fixed (byte* bufferPointer = buffer)
                 {
                     uint LUP_FLAGS = LUP_RETURN_BLOB | LUP_RETURN_ADDR;
-                    if (witResolve)
-                        LUP_FLAGS = LUP_FLAGS | (uint)0x10;
+                    if (withResolve)
+                        LUP_FLAGS = LUP_FLAGS | 0x10;
 
-                    int retVal = WSALookupServiceNext(hWSALookupSvc, LUP_FLAGS, ref unmanagedPointer, pipi);
+                    int retVal = WSALookupServiceNext(hWSALookupSvc, LUP_FLAGS, ref bufferLength, bufferPointer);
 
                     if (retVal != 0)
                     {
@@ -584,36 +584,34 @@ namespace BluetoothInterop
                         }
                     }
 
-                    QuerySet foo = (QuerySet)Marshal.PtrToStructure((IntPtr)pipi, typeof(QuerySet));
+                    QuerySet result = (QuerySet)Marshal.PtrToStructure((IntPtr)bufferPointer, typeof(QuerySet));
 
-                    deviceName = Marshal.PtrToStringUni(foo.lpszServiceInstanceName);
+                    deviceName = Marshal.PtrToStringUni(result.lpszServiceInstanceName);
 
                     // A result with no addresses keeps an empty address and description and a
                     // class of 0.
-                    if (foo.dwNumberOfCsAddrs > 0)
+                    if (result.dwNumberOfCsAddrs > 0)
                     {
-                        CsAddrInfo csaBuffer = (CsAddrInfo)Marshal.PtrToStructure(foo.lpcsaBuffer, typeof(CsAddrInfo));
+                        CsAddrInfo csaBuffer = (CsAddrInfo)Marshal.PtrToStructure(result.lpcsaBuffer, typeof(CsAddrInfo));
                         SockAddrBth sa = (SockAddrBth)Marshal.PtrToStructure(csaBuffer.RemoteAddrlpSockaddr, typeof(SockAddrBth));
                         deviceAddress = sa.Address;
 
-                        if (foo.lpBlob != IntPtr.Zero)
+                        if (result.lpBlob != IntPtr.Zero)
                         {
-                            BlobHeader bqs = (BlobHeader)Marshal.PtrToStructure(foo.lpBlob, typeof(BlobHeader));
+                            BlobHeader blobHeader = (BlobHeader)Marshal.PtrToStructure(result.lpBlob, typeof(BlobHeader));
 
-                            if (bqs.pBlobData != IntPtr.Zero)
+                            if (blobHeader.pBlobData != IntPtr.Zero)
                             {
-                                BtDeviceInfo blob = (BtDeviceInfo)Marshal.PtrToStructure(bqs.pBlobData, typeof(BtDeviceInfo));
+                                BtDeviceInfo deviceInfo = (BtDeviceInfo)Marshal.PtrToStructure(blobHeader.pBlobData, typeof(BtDeviceInfo));
                                 // e.g. "Smartphone (Tel OBEX Capture Net)". With no service flags
                                 // it reads "Phone ()".
-                                descr = blob.Description + " (" + blob.Other + ")";
-                                cd = blob.CoD;
+                                descr = deviceInfo.Description + " (" + deviceInfo.Other + ")";
+                                classOfDevice = deviceInfo.CoD;
                             }
                         }
                     }
                 }
-                BluetoothDevice device = new BluetoothDevice(deviceName, deviceAddress, descr, cd);
-
-                return device;
+                return new BluetoothDevice(deviceName, deviceAddress, descr, classOfDevice);
 
             }
             catch (System.Exception)
@@ -630,8 +628,8 @@ namespace BluetoothInterop
 
         const uint NS_BTH = 16;
 
-        const uint LUP_RETURN_BLOB = 0x0100;
-        const uint LUP_RETURN_ADDR = 0x0200;
+        const uint LUP_RETURN_BLOB = 0x0200;
+        const uint LUP_RETURN_ADDR = 0x0100;
         #endregion
 
 

@@ -5,7 +5,7 @@ using System.Text;
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
-using Mm = Bluetooth.Native.BluetoothNative;
+using BluetoothNative = Bluetooth.Native.BluetoothNative;
 
 namespace InTheHand.Net.Bluetooth 
 {
@@ -34,7 +34,7 @@ namespace InTheHand.Net.Bluetooth
 			byte[] pinbytes = Encoding.ASCII.GetBytes( pin );
 
 			int pinlength = pin.Length;
-			int ret = Mm.BthSetPIN( device.ToByteArray(), pinlength, pinbytes) ; 
+			int ret = BluetoothNative.BthSetPIN( device.ToByteArray(), pinlength, pinbytes) ; 
 			if( ret != 0 ) 
 			{
 				int lasterr = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
@@ -52,7 +52,7 @@ namespace InTheHand.Net.Bluetooth
     /// is possible to re-add the PIN by using <see cref="SetPin" /></remarks>
     public static bool RevokePin( BluetoothAddress device ) 
     {
-      int ret = Mm.BthRevokePIN( device.ToByteArray() ) ; 
+      int ret = BluetoothNative.BthRevokePIN( device.ToByteArray() ) ; 
       if( ret != 0 ) 
       {
         int lasterr = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
@@ -89,7 +89,7 @@ namespace InTheHand.Net.Bluetooth
 				byte[] pinbytes = Encoding.ASCII.GetBytes( pin );
 
 				int pinlength = pin.Length;
-				int ret = Mm.BthPairRequest( device.ToByteArray(), pinlength, pinbytes) ; 
+				int ret = BluetoothNative.BthPairRequest( device.ToByteArray(), pinlength, pinbytes) ; 
 				if( ret == 0 ) 
 				{
 					authenticated = true;
@@ -106,14 +106,14 @@ namespace InTheHand.Net.Bluetooth
 					ushort handle = 0;
 					try 
 					{
-						ret = Mm.BthCreateACLConnection( device.ToByteArray(), out handle);
+						ret = BluetoothNative.BthCreateACLConnection( device.ToByteArray(), out handle);
 						if( ret != 0 ) 
 						{
 							authenticated = false;
 						}
 						else 
 						{
-							ret = Mm.BthAuthenticate( device.ToByteArray() );
+							ret = BluetoothNative.BthAuthenticate( device.ToByteArray() );
 							if( ret != 0 ) 
 							{
 								authenticated = false;
@@ -124,7 +124,7 @@ namespace InTheHand.Net.Bluetooth
 					{
 						if( handle!=0 ) 
 						{
-							ret = Mm.BthCloseConnection( handle );
+							ret = BluetoothNative.BthCloseConnection( handle );
 						}
 					}
 				}
@@ -179,9 +179,9 @@ namespace InTheHand.Net.Bluetooth
 		}
 
 		/// <summary> This is here for debug purposes only, not to be used for serious applications!</summary>
-		public static bool SetLinkKey( BluetoothAddress a, Guid linkkey ) 
+		public static bool SetLinkKey( BluetoothAddress device, Guid linkkey ) 
 		{
-			int ret = Mm.BthSetLinkKey( a.ToByteArray(), ref linkkey ) ; 
+			int ret = BluetoothNative.BthSetLinkKey( device.ToByteArray(), ref linkkey ) ; 
 			if( ret != 0 ) 
 			{
 				return false;
@@ -195,7 +195,7 @@ namespace InTheHand.Net.Bluetooth
             // A Bluetooth address is six bytes. A nonzero result means no request is pending,
             // which is reported as null.
             byte[] addr = new byte[6];
-            int ret = Mm.BthGetPINRequest(addr);
+            int ret = BluetoothNative.BthGetPINRequest(addr);
             if (ret == 0)
             {
                 return new BluetoothAddress(addr);
@@ -211,7 +211,7 @@ namespace InTheHand.Net.Bluetooth
         /// <returns>True is successful, false if not.</returns>
         public static bool RefusePinRequest(BluetoothAddress device)
         {
-            int ret = Mm.BthRefusePINRequest(device.ToByteArray());
+            int ret = BluetoothNative.BthRefusePINRequest(device.ToByteArray());
             if (ret == 0)
             {
                 return true;
